@@ -34,7 +34,7 @@ namespace DBAcess
 		/// <returns></returns>
 		public override DataTable GetColumns()
 		{
-			throw new Exception("The method or operation is not implemented.");
+			return ExecuteDataset("select o.name as tablename,c.name,c.xtype from sys.syscolumns c,sys.objects o where c.id = o.object_id and o.type = 'U' order by o.name,c.colid").Tables[0];
 		}
 		/// <summary>
 		/// 获取指定表中的所有列集合
@@ -43,7 +43,7 @@ namespace DBAcess
 		/// <returns></returns>
 		public override DataTable GetColumns(string strTable)
 		{
-			throw new Exception("The method or operation is not implemented.");
+			return GetTableColList(strTable);
 		}
 		/// <summary>
 		/// 获取指定数据库所有表集合
@@ -52,7 +52,7 @@ namespace DBAcess
 		{
 			get
 			{
-				throw new Exception("The method or operation is not implemented.");
+				return ExecuteDataset("select name from sys.objects where type = 'U' order by name").Tables[0];
 			}
 		}
 
@@ -851,11 +851,9 @@ namespace DBAcess
 				for(int i=0;i<dtColumns.Columns.Count;i++)
 				{
 					// 如果主键是自动增加不处理
-					if (PkList.Contains(ColList.Rows[i][0].ToString().Trim()))
+					if (PkList.Contains(dtColumns.Columns[i].ColumnName))
 					{
-						// This branch checks the column at position i of ColList while naming the
-						// DataTable column at position i, so the two are linked only by position.
-						if (PkList[ColList.Rows[i][0].ToString().Trim()].ToString() == "56" && IsIdentityCol(strTableName,ColList.Rows[i][0].ToString().Trim()))
+						if (PkList[dtColumns.Columns[i].ColumnName].ToString() == "56" && IsIdentityCol(strTableName,dtColumns.Columns[i].ColumnName))
 						{
 						}
 						else
@@ -954,9 +952,7 @@ namespace DBAcess
 
 							if(PkList.Contains(ColumnName))
 							{
-								// The key lookup uses the DataTable column name, while the
-								// identity check uses ColList at the same position.
-								if (PkList[ColumnName].ToString() == "56" && IsIdentityCol(strTableName, ColList.Rows[i][0].ToString().Trim()))
+								if (PkList[ColumnName].ToString() == "56" && IsIdentityCol(strTableName, ColumnName))
 								{
 									continue;
 								}
