@@ -89,21 +89,23 @@ namespace DBAcess.Tests
 		[Fact]
 		public void UpdateInsertsIntoIdentityTableWithFullAndPartialDataTables()
 		{
-			da.ExecuteNonQuery("create table People (Id int identity(1,1) primary key, Name nvarchar(50), Age int)");
+			da.ExecuteNonQuery("create table People (Id int identity(1,1) primary key, Name nvarchar(50), Age int, City nvarchar(20))");
 			DataTable full = new DataTable("People");
 			full.Columns.Add("Id", typeof(int));
 			full.Columns.Add("Name", typeof(string));
 			full.Columns.Add("Age", typeof(int));
-			full.Rows.Add(null, "O'Brien", 40);
+			full.Columns.Add("City", typeof(string));
+			full.Rows.Add(99, "O'Brien", 40, "Cork");
 			Assert.True(da.Update(full));
-			// only Name and Age: the key is left to the server
+			// some of the columns, the identity key not at its table position: left to the server
 			DataTable partial = new DataTable("People");
 			partial.Columns.Add("Name", typeof(string));
+			partial.Columns.Add("Id", typeof(int));
 			partial.Columns.Add("Age", typeof(int));
-			partial.Rows.Add("Li", 30);
+			partial.Rows.Add("Li", null, 30);
 			da.Update(partial);
 			Assert.Equal(DataRowState.Unchanged, partial.Rows[0].RowState);
-			Assert.Equal("1,O'Brien,40;2,Li,30;", Dump("select Id, Name, Age from People order by Id"));
+			Assert.Equal("1,O'Brien,40,Cork;2,Li,30,;", Dump("select * from People order by Id"));
 		}
 
 		[Fact]
@@ -143,6 +145,7 @@ namespace DBAcess.Tests
 		public void TestConnChecksPassword()
 		{
 			Assert.True(da.TestConn());
+			Assert.Equal(ConnectionState.Closed, ((IDBAccess)da).DbConnection.State);
 			Assert.False(Create("MSSQLServer", "wrong").TestConn());
 		}
 
