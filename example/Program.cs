@@ -16,6 +16,7 @@ namespace Example
 			pp.DatabaseType = "MSSQLServer";
 			MSSqlDataAccess da = (MSSqlDataAccess)DataAccessFactory.CreateDataAccess(pp);
 
+			da.ExecuteNonQuery("drop table if exists Goods");
 			da.ExecuteNonQuery("create table Goods (Code nvarchar(20) primary key, Name nvarchar(50), Qty int)");
 
 			// 新增

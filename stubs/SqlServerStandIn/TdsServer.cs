@@ -119,9 +119,9 @@ namespace SqlServerStandIn
 					}
 				}
 			}
-			catch (IOException)
+			catch (Exception)
 			{
-				// the client went away
+				// the client went away, or sent what this stand-in does not know
 			}
 			finally
 			{
