@@ -71,7 +71,8 @@ CREATE TEMP VIEW sysobjects AS SELECT object_id AS id, name, 'U' AS xtype, 0 AS 
 			}
 		}
 
-		private void Run(string sql)
+		/// <summary>Runs SQL without a result: the catalog, and BEGIN, COMMIT or ROLLBACK.</summary>
+		public void Run(string sql)
 		{
 			using (SqliteCommand cmd = conn.CreateCommand())
 			{
@@ -153,18 +154,12 @@ CREATE TEMP VIEW sysobjects AS SELECT object_id AS id, name, 'U' AS xtype, 0 AS 
 
 		private long TotalChanges()
 		{
-			return (long)Scalar("SELECT total_changes()", null, null);
+			return SQLitePCL.raw.sqlite3_total_changes(conn.Handle);
 		}
 
 		public bool InTransaction
 		{
 			get { return SQLitePCL.raw.sqlite3_get_autocommit(conn.Handle) == 0; }
-		}
-
-		/// <summary>BEGIN, COMMIT or ROLLBACK.</summary>
-		public void Transaction(string statement)
-		{
-			Run(statement);
 		}
 
 		public void Dispose()

@@ -68,9 +68,7 @@ namespace SqlServerStandIn
 				using (client)
 				{
 					NetworkStream stream = client.GetStream();
-					byte status;
-					byte[] body;
-					while (Receive(stream, out byte type, out status, out body))
+					while (Receive(stream, out byte type, out byte status, out byte[] body))
 					{
 						Writer w = new Writer();
 						if (type == 0x12)
@@ -96,14 +94,12 @@ namespace SqlServerStandIn
 							w.Bytes(name);
 							w.Bytes(0x0F, 0x00, 0x07, 0xD0);
 							w.Done(0, 0, 0);
-							Send(stream, w, 4096);
-							continue;
 						}
 						else
 						{
 							if ((status & 0x08) != 0 && engine.InTransaction)
 							{
-								engine.Transaction("ROLLBACK");
+								engine.Run("ROLLBACK");
 							}
 							int start = BitConverter.ToInt32(body, 0);
 							if (type == 0x01)
@@ -115,7 +111,7 @@ namespace SqlServerStandIn
 								Transaction(engine, w, BitConverter.ToUInt16(body, start), ref transactionId);
 							}
 						}
-						Send(stream, w, type == 0x12 ? 4096 : packetSize);
+						Send(stream, w, type == 0x12 || type == 0x10 ? 4096 : packetSize);
 					}
 				}
 			}
@@ -154,8 +150,7 @@ namespace SqlServerStandIn
 			}
 			catch (Exception e)
 			{
-				w.Error(e is SqliteException ? ((SqliteException)e).SqliteErrorCode : 50000, 1, 16, e.Message);
-				w.Done(0x0002, 0, 0);
+				w.Failure(e);
 				return;
 			}
 			foreach (ResultSet rs in results)
@@ -176,13 +171,13 @@ namespace SqlServerStandIn
 			{
 				if (request == 5)
 				{
-					engine.Transaction("BEGIN");
+					engine.Run("BEGIN");
 					transactionId = Interlocked.Increment(ref lastTransactionId);
 					w.TransactionChange(8, transactionId, 0);
 				}
 				else if (request == 7 || request == 8)
 				{
-					engine.Transaction(request == 7 ? "COMMIT" : "ROLLBACK");
+					engine.Run(request == 7 ? "COMMIT" : "ROLLBACK");
 					w.TransactionChange(request == 7 ? (byte)9 : (byte)10, 0, transactionId);
 					transactionId = 0;
 				}
@@ -190,8 +185,7 @@ namespace SqlServerStandIn
 			}
 			catch (Exception e)
 			{
-				w.Error(e is SqliteException ? ((SqliteException)e).SqliteErrorCode : 50000, 1, 16, e.Message);
-				w.Done(0x0002, 0, 0);
+				w.Failure(e);
 			}
 		}
 
@@ -311,6 +305,13 @@ namespace SqlServerStandIn
 				Text(server, false);
 				Text("", false);
 				Bytes(BitConverter.GetBytes(0));
+			}
+
+			/// <summary>A failed request: its error, SQLite's code and message, then DONE with the error bit.</summary>
+			public void Failure(Exception e)
+			{
+				Error(e is SqliteException ? ((SqliteException)e).SqliteErrorCode : 50000, 1, 16, e.Message);
+				Done(0x0002, 0, 0);
 			}
 
 			/// <summary>ENVCHANGE 8 (begin), 9 (commit) or 10 (rollback): new and old transaction ids, 0 for none.</summary>
