@@ -138,9 +138,10 @@ namespace DBAcess
 			}
 			catch(SqlException e)
 			{
-				// A SqlException raised while committing is only written to the console and is not
-				// rethrown, so the caller sees the commit as successful.
+				// A SqlException raised while committing is written to the console and rethrown, so the
+				// caller does not see the commit as successful.
 				Console.WriteLine(e.Message);				
+				throw;
 			}
 			finally
 			{
@@ -493,6 +494,9 @@ namespace DBAcess
 					{
 						for(int i=0;i<ColList.Rows.Count;i++)
 						{
+							// 如果主键是自动增加不处理
+							if(PKKeyList.Contains(ColList.Rows[i][0].ToString()) && ColList.Rows[i][1].ToString() == "56" && IsIdentityCol(strTableName,ColList.Rows[i][0].ToString().Trim()))
+								continue;
 							if(ListType.Contains(ColList.Rows[i][1].ToString()))
 							{
 								if (i != ColList.Rows.Count - 1)
@@ -589,7 +593,8 @@ namespace DBAcess
 						{
 							for(int i =0;i<PKKeyList.Count;i++)
 							{
-								string strValue = Quote(Row[PKKeyList[i].ToString()]);
+								// The key's original value finds the row even when the key itself was changed.
+								string strValue = Quote(Row.Row[PKKeyList[i].ToString(), DataRowVersion.Original]);
 
 								DataView ColView = ColList.DefaultView;
 								// ColList.DefaultView is shared, so this filter stays on it until
@@ -601,7 +606,7 @@ namespace DBAcess
 
 								if(ListType.Contains(ColView[0][1].ToString()))
 								{
-									strValue = NumericLiteral(Row[PKKeyList[i].ToString()]);
+									strValue = NumericLiteral(Row.Row[PKKeyList[i].ToString(), DataRowVersion.Original]);
 									// Every key column except the last is followed by " and ". For
 									// keys A and B the clause reads "A = 1 and B = 'x'".
 									if(i != PKKeyList.Count -1 )
@@ -628,7 +633,7 @@ namespace DBAcess
 						}
 								
 						// 修改
-						string sqlUpdate = string.Format("Update {0} {1} where {2} ",strTableName,uSetSql,uWhereSql);
+						string sqlUpdate = string.Format("Update {0} {1} where {2} ",strTableName,uSetSql.TrimEnd(',', ' '),uWhereSql);
 						ExecuteNonQuery(sqlUpdate);
 						// Both clause strings are reset so the next row's statement starts empty.
 						uSetSql = string.Empty;
@@ -648,6 +653,10 @@ namespace DBAcess
 								throw new Exception("未找到列字段");
 
 							string xType = ColView2[0][1].ToString();
+
+							// 如果主键是自动增加不处理
+							if(PKKeyList.Contains(ColumnName) && xType == "56" && IsIdentityCol(strTableName, ColumnName))
+								continue;
 
 							if(ListType.Contains(xType))
 							{
@@ -741,7 +750,7 @@ namespace DBAcess
 							{
 								for(int j =0;j<PKKeyList.Count;j++)
 								{
-									string strValue = Quote(Row[PKKeyList[j].ToString()]);
+									string strValue = Quote(Row.Row[PKKeyList[j].ToString(), DataRowVersion.Original]);
 
 									DataView ColView = ColList.DefaultView;
 									ColView.RowFilter = "name = '" + PKKeyList[j].ToString() + "'";
@@ -777,7 +786,7 @@ namespace DBAcess
 							}
 						}
 						// 修改
-						string sqlUpdate = string.Format("Update {0} {1} where {2} ",strTableName,uSetSql,uWhereSql);
+						string sqlUpdate = string.Format("Update {0} {1} where {2} ",strTableName,uSetSql.TrimEnd(',', ' '),uWhereSql);
 						ExecuteNonQuery(sqlUpdate);
 						uSetSql = string.Empty;
 						uWhereSql = string.Empty;
@@ -932,7 +941,7 @@ namespace DBAcess
 						// When every column is skipped, no insert runs for the row.
 						if(addValueSql!=string.Empty)												
 						{
-							string sqlAdd = string.Format("insert into {0}({1}) values({2})",strTableName,addIntoSql,addValueSql);
+							string sqlAdd = string.Format("insert into {0}({1}) values({2})",strTableName,addIntoSql.TrimEnd(','),addValueSql.TrimEnd(','));
 							ExecuteNonQuery(sqlAdd);
 							addValueSql = string.Empty;
 						}
@@ -993,7 +1002,7 @@ namespace DBAcess
 								}
 							}
 						}
-						string sqlAdd = string.Format("insert into {0}({1}) values({2})",strTableName,addIntoSql,addValueSql);
+						string sqlAdd = string.Format("insert into {0}({1}) values({2})",strTableName,addIntoSql.TrimEnd(','),addValueSql.TrimEnd(','));
 						ExecuteNonQuery(sqlAdd);
 						addValueSql = string.Empty;
 					}

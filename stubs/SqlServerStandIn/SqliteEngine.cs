@@ -42,7 +42,7 @@ CREATE TEMP VIEW sysobjects AS SELECT object_id AS id, name, 'U' AS xtype, 0 AS 
 
 		public SqliteEngine(string databaseFile)
 		{
-			conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databaseFile, Pooling = false, DefaultTimeout = 30 }.ToString());
+			conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databaseFile, Pooling = false, DefaultTimeout = 30, ForeignKeys = true }.ToString());
 			conn.Open();
 			conn.CreateFunction("xtype", (string type) =>
 			{
@@ -84,6 +84,12 @@ CREATE TEMP VIEW sysobjects AS SELECT object_id AS id, name, 'U' AS xtype, 0 AS 
 		/// <summary>The T-SQL that SQLite lacks, rewritten outside string literals.</summary>
 		public static string Rewrite(string sql)
 		{
+			// SQL Server refuses to set an identity column: a trigger on the new table does the same.
+			Match identity = Regex.Match(sql, @"\bcreate\s+table\s+(\w+)\s*\([^']*?\b(\w+)\s+int\s+identity\b", RegexOptions.IgnoreCase);
+			if (identity.Success)
+			{
+				sql += string.Format(";\nCREATE TRIGGER identity_{0} BEFORE UPDATE OF {1} ON {0} BEGIN SELECT RAISE(ABORT, 'Cannot update identity column ''{1}''.'); END", identity.Groups[1].Value, identity.Groups[2].Value);
+			}
 			// declare @v ... if C set @v = A else set @v = B select @v as n
 			sql = Regex.Replace(sql, @"^\s*declare\s+@(\w+)\s+\S+\s+if\s+(.+?)\s+set\s+@\1\s*=\s*(.+?)\s+else\s+set\s+@\1\s*=\s*(.+?)\s+select\s+@\1\s+as\s+(\w+)\s*$",
 				"SELECT CASE WHEN $2 THEN $3 ELSE $4 END AS $5", RegexOptions.IgnoreCase | RegexOptions.Singleline);

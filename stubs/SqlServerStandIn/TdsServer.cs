@@ -1,12 +1,13 @@
 // Stand-in for SQL Server, not SQL Server: listens on 127.0.0.1 and speaks the part of TDS that
 // System.Data.SqlClient uses (pre-login without encryption, login, SQL batches, transaction
-// requests); each client connection gets its own SqliteEngine on the one database file.
+// requests, its own @@trancount check); each client connection gets its own SqliteEngine on the one database file.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 
@@ -93,6 +94,8 @@ namespace SqlServerStandIn
 							w.Bytes(0x01, 0x74, 0x00, 0x00, 0x04, (byte)(name.Length / 2));
 							w.Bytes(name);
 							w.Bytes(0x0F, 0x00, 0x07, 0xD0);
+							// ENVCHANGE 7: the server's collation, which the client needs to send parameters
+							w.Bytes(0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0);
 							w.Done(0, 0, 0);
 						}
 						else
@@ -109,6 +112,10 @@ namespace SqlServerStandIn
 							else if (type == 0x0E)
 							{
 								Transaction(engine, w, BitConverter.ToUInt16(body, start), ref transactionId);
+							}
+							else if (type == 0x03)
+							{
+								Rpc(engine, w, body, start);
 							}
 						}
 						Send(stream, w, type == 0x12 || type == 0x10 ? 4096 : packetSize);
@@ -187,6 +194,25 @@ namespace SqlServerStandIn
 			{
 				w.Failure(e);
 			}
+		}
+
+		/// <summary>
+		/// An RPC: only the sp_executesql "set @out = @@trancount" that the client sends itself after a
+		/// failed commit. The statement is the first parameter: name, status, NVARCHAR type, maximum
+		/// length and collation, then its length in bytes and its text.
+		/// </summary>
+		private static void Rpc(SqliteEngine engine, Writer w, byte[] body, int at)
+		{
+			at += BitConverter.ToUInt16(body, at) == 0xFFFF ? 6 : 4 + BitConverter.ToUInt16(body, at) * 2;
+			at += 1 + body[at] * 2 + 1 + 8;
+			Match set = Regex.Match(Encoding.Unicode.GetString(body, at + 2, BitConverter.ToUInt16(body, at)), @"^\s*set\s+(@\w+)\s*=\s*@@trancount\s*$", RegexOptions.IgnoreCase);
+			if (!set.Success)
+			{
+				w.Failure(new NotSupportedException("The stand-in runs no RPC but set @x = @@trancount."));
+				return;
+			}
+			w.ReturnValue(set.Groups[1].Value, engine.InTransaction ? 1 : 0);
+			w.Done(0, 0, 0);
 		}
 
 		/// <summary>Reads one whole message: the packets up to the one with the end-of-message bit.</summary>
@@ -305,6 +331,16 @@ namespace SqlServerStandIn
 				Text(server, false);
 				Text("", false);
 				Bytes(BitConverter.GetBytes(0));
+			}
+
+			/// <summary>RETURNVALUE of an int output parameter: ordinal, name, status, user type, flags, INTN(4), value.</summary>
+			public void ReturnValue(string name, int value)
+			{
+				Bytes(0xAC);
+				U16(0);
+				Text(name, false);
+				Bytes(0x01, 0, 0, 0, 0, 0x01, 0x00, 0x26, 4, 4);
+				Bytes(BitConverter.GetBytes(value));
 			}
 
 			/// <summary>A failed request: its error, SQLite's code and message, then DONE with the error bit.</summary>

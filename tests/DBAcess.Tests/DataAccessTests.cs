@@ -73,6 +73,10 @@ namespace DBAcess.Tests
 			Exception e = Assert.Throws<Exception>(() => da.ExecuteNonQuery("insert into Missing values (1)"));
 			Assert.Contains("no such table: Missing", e.Message);
 			Assert.Equal("b,2;", Dump("select * from T"));
+			// the stand-in's SQLite checks a deferred key at commit: the failed commit is an error
+			da.ExecuteNonQuery("create table C (Code nvarchar(10) references T (Code) deferrable initially deferred)");
+			Assert.Contains("FOREIGN KEY", Assert.Throws<Exception>(() => da.ExecuteNonQuery("insert into C values ('x')")).Message);
+			Assert.Equal("", Dump("select * from C"));
 		}
 
 		[Fact]
@@ -87,7 +91,7 @@ namespace DBAcess.Tests
 		}
 
 		[Fact]
-		public void UpdateInsertsIntoIdentityTableWithFullAndPartialDataTables()
+		public void UpdateInsertsAndChangesIdentityTableWithFullAndPartialDataTables()
 		{
 			da.ExecuteNonQuery("create table People (Id int identity(1,1) primary key, Name nvarchar(50), Age int, City nvarchar(20))");
 			DataTable full = new DataTable("People");
@@ -97,15 +101,23 @@ namespace DBAcess.Tests
 			full.Columns.Add("City", typeof(string));
 			full.Rows.Add(99, "O'Brien", 40, "Cork");
 			Assert.True(da.Update(full));
-			// some of the columns, the identity key not at its table position: left to the server
+			// some of the columns, the identity key last and not at its table position: left to the server
 			DataTable partial = new DataTable("People");
 			partial.Columns.Add("Name", typeof(string));
-			partial.Columns.Add("Id", typeof(int));
 			partial.Columns.Add("Age", typeof(int));
-			partial.Rows.Add("Li", null, 30);
+			partial.Columns.Add("Id", typeof(int));
+			partial.Rows.Add("Li", 30, null);
 			da.Update(partial);
 			Assert.Equal(DataRowState.Unchanged, partial.Rows[0].RowState);
-			Assert.Equal("1,O'Brien,40,Cork;2,Li,30,;", Dump("select * from People order by Id"));
+			// changes leave the identity key alone, which the server refuses to set
+			foreach (string sql in new string[] { "select * from People where Id = 1", "select Age, Id from People where Id = 2" })
+			{
+				DataTable loaded = da.ExecuteDataTable(sql);
+				loaded.TableName = "People";
+				loaded.Rows[0]["Age"] = 50;
+				da.Update(loaded);
+			}
+			Assert.Equal("1,O'Brien,50,Cork;2,Li,50,;", Dump("select * from People order by Id"));
 		}
 
 		[Fact]
@@ -116,16 +128,18 @@ namespace DBAcess.Tests
 			DataTable all = da.ExecuteDataTable("select * from Stock order by Shop, Code");
 			all.TableName = "Stock";
 			all.Rows[0]["Note"] = "changed";
+			all.Rows[1]["Code"] = "c";
 			all.Rows[2].Delete();
 			da.Update(all);
 			Assert.Equal(2, all.Rows.Count);
 			Assert.Equal(DataRowState.Unchanged, all.Rows[0].RowState);
-			// some of the columns: the other branch of the update builder
-			DataTable some = da.ExecuteDataTable("select Shop, Code, Qty from Stock where Code = 'b'");
+			// some of the columns: the other branch of the update builder; a changed key is found by its old value
+			DataTable some = da.ExecuteDataTable("select Shop, Code, Qty from Stock where Code = 'c'");
 			some.TableName = "Stock";
+			some.Rows[0]["Shop"] = "s3";
 			some.Rows[0]["Qty"] = 20;
 			da.Update(some);
-			Assert.Equal("s1,a,1,changed;s1,b,20,y;", Dump("select * from Stock order by Shop, Code"));
+			Assert.Equal("s1,a,1,changed;s3,c,20,y;", Dump("select * from Stock order by Shop, Code"));
 		}
 
 		[Fact]
