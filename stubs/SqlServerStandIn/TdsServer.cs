@@ -1,6 +1,7 @@
 // Stand-in for SQL Server, not SQL Server: listens on 127.0.0.1 and speaks the part of TDS that
 // System.Data.SqlClient uses (pre-login without encryption, login, SQL batches, transaction
-// requests, its own @@trancount check); each client connection gets its own SqliteEngine on the one database file.
+// requests, its own @@trancount check); each client connection gets its own SqliteEngine on the
+// one database file.
 using System;
 using System.Collections.Generic;
 using System.IO;
