@@ -26,12 +26,6 @@ namespace DBAcess
 		///<summary>获取为执行操作的命令</summary>
 		protected abstract DbCommand GetCmd(string strCmd);
 
-		///<summary>数据库类型</summary>
-		public abstract DBType get_DatabaseType();
-
-		///<summary>得到数据库链接,不是打开</summary>
-		public abstract IDbConnection get_DbConnection();
-
 		///<summary>开始执行事务</summary>
 		public abstract IDbTransaction BeginTransaction();
 
@@ -105,15 +99,11 @@ namespace DBAcess
 		///<summary>获取只读数据集</summary>
 		protected abstract DbDataAdapter DbAdp { get; }
 
-		DBType IDBAccess.DatabaseType
-		{
-			get { return get_DatabaseType(); }
-		}
+		///<summary>数据库类型</summary>
+		public abstract DBType DatabaseType { get; }
 
-		IDbConnection IDBAccess.DbConnection
-		{
-			get { return get_DbConnection(); }
-		}
+		///<summary>得到数据库链接,不是打开</summary>
+		public abstract IDbConnection DbConnection { get; }
 		#endregion Property
 	}
 }

@@ -88,15 +88,14 @@ namespace DBAcess
 		/// <summary>
 		/// 获取数据库的具体类型
 		/// </summary>
-		/// <returns></returns>
-		public override DBType get_DatabaseType()
+		public override DBType DatabaseType
 		{
-			return DBType.SQL;
+			get{return DBType.SQL;}
 		}
 
-		public override IDbConnection get_DbConnection()
+		public override IDbConnection DbConnection
 		{
-			return Con;
+			get{return Con;}
 		}
 
 		/// <summary>

@@ -57,14 +57,14 @@ namespace DBAcess
 		/// The database type cannot be read from this accessor either, so callers that branch on it
 		/// need a guard.
 		/// </summary>
-		public override DBType get_DatabaseType()
+		public override DBType DatabaseType
 		{
-			throw new Exception("The method or operation is not implemented.");
+			get{throw new Exception("The method or operation is not implemented.");}
 		}
 
-		public override IDbConnection get_DbConnection()
+		public override IDbConnection DbConnection
 		{
-			throw new Exception("The method or operation is not implemented.");
+			get{throw new Exception("The method or operation is not implemented.");}
 		}
 
 		public override IDbTransaction BeginTransaction()

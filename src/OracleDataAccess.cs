@@ -55,17 +55,17 @@ namespace DBAcess
 		#region IDBAccess 成员
 
 		/// <summary>
-		/// Even this type query throws, so code that branches on get_DatabaseType has to guard the
+		/// Even this type query throws, so code that branches on DatabaseType has to guard the
 		/// call for this accessor.
 		/// </summary>
-		public override DBType get_DatabaseType()
+		public override DBType DatabaseType
 		{
-			throw new Exception("The method or operation is not implemented.");
+			get{throw new Exception("The method or operation is not implemented.");}
 		}
 
-		public override IDbConnection get_DbConnection()
+		public override IDbConnection DbConnection
 		{
-			throw new Exception("The method or operation is not implemented.");
+			get{throw new Exception("The method or operation is not implemented.");}
 		}
 
 		public override IDbTransaction BeginTransaction()
