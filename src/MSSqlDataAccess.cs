@@ -13,7 +13,7 @@ namespace DBAcess
 	{
 		private SqlConnection Con;		// SQL链接
 		private SqlTransaction Stransaction; // SQL事务
-		private ArrayList ListType;
+		private ArrayList NumericTypeList;
 		
 		/// <summary>
 		/// 构造函数
@@ -25,7 +25,7 @@ namespace DBAcess
 			m_oConn = Con;
 			// The list is built once per instance and only read afterwards, in the type checks of
 			// the delete, update and insert builders.
-			ListType = IniList();
+			NumericTypeList = InitNumericTypeList();
 		}
 
 		/// <summary>
@@ -294,7 +294,7 @@ namespace DBAcess
 		{
 			try
 			{
-				ExcuteDataView(ObjectToDataView(Table));
+				ExecuteDataView(ObjectToDataView(Table));
 			}
 			catch(Exception ex)
 			{
@@ -314,7 +314,7 @@ namespace DBAcess
 		/// <returns></returns>
 		private DataView ObjectToDataView(DataTable Table)
 		{
-			// Empty filter and sort strings select every row. ExcuteDataView then replaces the row
+			// Empty filter and sort strings select every row. ExecuteDataView then replaces the row
 			// state filter once for each kind of change.
 			return new DataView(Table,"","",DataViewRowState.CurrentRows);
 		}
@@ -323,7 +323,7 @@ namespace DBAcess
 		/// 执行更新
 		/// </summary>
 		/// <param name="View"></param>
-		private void ExcuteDataView(DataView View)
+		private void ExecuteDataView(DataView View)
 		{
 			// 取出删除行
 			View.RowStateFilter = DataViewRowState.Deleted;
@@ -394,7 +394,7 @@ namespace DBAcess
 								// example, with keys A and B it becomes "A=1 and B='x'".
 								if(ColList.Rows[i][0].ToString().ToUpper().Trim()==PKKeyList[j].ToString().ToUpper().Trim())
 								{
-									if(ListType.Contains(ColList.Rows[i][1].ToString()))
+									if(NumericTypeList.Contains(ColList.Rows[i][1].ToString()))
 									{
 										strValue = NumericLiteral(Row[PKKeyList[j].ToString()]);
 										// count counts the key columns matched so far. The last
@@ -477,7 +477,7 @@ namespace DBAcess
 			ArrayList PKKeyList = GetPKColName(strTableName);
 
 			// 判断是是否修改列字段数量
-			int dvNum = dv.ToTable().Columns.Count;
+			int dvColCount = dv.ToTable().Columns.Count;
 
 			// sql set 集合
 			string uSetSql = string.Empty;
@@ -489,14 +489,14 @@ namespace DBAcess
 				try
 				{
 					//所有列字段修改
-					if(dvNum == ColList.Rows.Count)
+					if(dvColCount == ColList.Rows.Count)
 					{
 						for(int i=0;i<ColList.Rows.Count;i++)
 						{
 							// 如果主键是自动增加不处理
 							if(PKKeyList.Contains(ColList.Rows[i][0].ToString()) && ColList.Rows[i][1].ToString() == "56" && IsIdentityCol(strTableName,ColList.Rows[i][0].ToString().Trim()))
 								continue;
-							if(ListType.Contains(ColList.Rows[i][1].ToString()))
+							if(NumericTypeList.Contains(ColList.Rows[i][1].ToString()))
 							{
 								if (i != ColList.Rows.Count - 1)
 								{
@@ -603,7 +603,7 @@ namespace DBAcess
 								if(ColView.Count==0)
 									throw new Exception("未找到主键");
 
-								if(ListType.Contains(ColView[0][1].ToString()))
+								if(NumericTypeList.Contains(ColView[0][1].ToString()))
 								{
 									strValue = NumericLiteral(Row.Row[PKKeyList[i].ToString(), DataRowVersion.Original]);
 									// Every key column except the last is followed by " and ". For
@@ -644,20 +644,20 @@ namespace DBAcess
 						for(int i=0;i<dtColumns.Columns.Count;i++)
 						{
 							string ColumnName = dtColumns.Columns[i].ColumnName;
-							DataView ColView2 = ColList.DefaultView;
+							DataView ColTypeView = ColList.DefaultView;
 							// A DataTable column with no matching database column stops the whole
 							// update. Rows already sent stay updated.
-							ColView2.RowFilter = "name = '" + ColumnName + "'";
-							if(ColView2.Count==0)
+							ColTypeView.RowFilter = "name = '" + ColumnName + "'";
+							if(ColTypeView.Count==0)
 								throw new Exception("未找到列字段");
 
-							string xType = ColView2[0][1].ToString();
+							string xType = ColTypeView[0][1].ToString();
 
 							// 如果主键是自动增加不处理
 							if(PKKeyList.Contains(ColumnName) && xType == "56" && IsIdentityCol(strTableName, ColumnName))
 								continue;
 
-							if(ListType.Contains(xType))
+							if(NumericTypeList.Contains(xType))
 							{
 								if (i != dtColumns.Columns.Count - 1)
 								{
@@ -758,8 +758,8 @@ namespace DBAcess
 
 									// This compares the raw cell, not its string form, so a
 									// numeric xtype value does not match the string codes in
-									// ListType. The key value then stays quoted.
-									if(ListType.Contains(ColView[0][1]))
+									// NumericTypeList. The key value then stays quoted.
+									if(NumericTypeList.Contains(ColView[0][1]))
 									{
 										if(j != PKKeyList.Count -1 )
 										{
@@ -814,7 +814,7 @@ namespace DBAcess
 			Hashtable PkList = GetPKColNames(strTableName);
 
 			// 判断是是否修改列字段数量
-			int dvNum = dv.ToTable().Columns.Count;
+			int dvColCount = dv.ToTable().Columns.Count;
 
 			// sql into 集合
 			string addIntoSql = string.Empty;
@@ -822,7 +822,7 @@ namespace DBAcess
 			string addValueSql = string.Empty;
 
 
-			if(dvNum == ColList.Rows.Count)
+			if(dvColCount == ColList.Rows.Count)
 			{
 				for (int i = 0; i < ColList.Rows.Count; i++)
 				{
@@ -886,7 +886,7 @@ namespace DBAcess
 			{
 				try
 				{
-					if(dvNum == ColList.Rows.Count)
+					if(dvColCount == ColList.Rows.Count)
 					{
 						for (int i = 0; i < ColList.Rows.Count; i++)
 						{
@@ -901,7 +901,7 @@ namespace DBAcess
 								}
 							}
 
-							if(ListType.Contains(ColList.Rows[i][1].ToString()))
+							if(NumericTypeList.Contains(ColList.Rows[i][1].ToString()))
 							{
 								if (i != ColList.Rows.Count - 1)
 								{
@@ -951,12 +951,12 @@ namespace DBAcess
 						for(int i=0;i<dtColumns.Columns.Count;i++)
 						{
 							string ColumnName = dtColumns.Columns[i].ColumnName;
-							DataView ColView2 = ColList.DefaultView;
-							ColView2.RowFilter = "name = '" + ColumnName + "'";
-							if(ColView2.Count==0)
+							DataView ColTypeView = ColList.DefaultView;
+							ColTypeView.RowFilter = "name = '" + ColumnName + "'";
+							if(ColTypeView.Count==0)
 								throw new Exception("未找到列字段");
 
-							string xType = ColView2[0][1].ToString();
+							string xType = ColTypeView[0][1].ToString();
 
 							if(PkList.Contains(ColumnName))
 							{
@@ -966,7 +966,7 @@ namespace DBAcess
 								}
 							}
 
-							if(ListType.Contains(xType))
+							if(NumericTypeList.Contains(xType))
 							{
 								if (i != dtColumns.Columns.Count - 1)
 								{
@@ -1174,7 +1174,7 @@ namespace DBAcess
 		/// 填充实始数据
 		/// </summary>
 		/// <returns></returns>
-		private ArrayList IniList()
+		private ArrayList InitNumericTypeList()
 		{
 			ArrayList list = new ArrayList();
 			// These are SQL Server xtype codes. A column whose xtype is in this list is written as
