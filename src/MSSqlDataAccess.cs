@@ -244,9 +244,6 @@ namespace DBAcess
 				RollBack();
 				throw new Exception(e.Message);
 			}
-			finally
-			{		
-			}
 			return ds;
 		}
 
@@ -277,9 +274,6 @@ namespace DBAcess
 			{
 				RollBack();
 				throw new Exception(e.Message);
-			}
-			finally
-			{		
 			}
 			// Throws when the command returns no result set, because Tables[0] does not exist.
 			return ds.Tables[0];
@@ -1127,9 +1121,6 @@ namespace DBAcess
 			{
 				RollBack();
 				throw new Exception(e.Message);
-			}
-			finally
-			{
 			}
 			return returnValue;
 		}
