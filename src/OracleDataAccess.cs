@@ -56,7 +56,7 @@ namespace DBAcess
 
 		/// <summary>
 		/// Even this type query throws, so code that branches on DatabaseType has to guard the
-		/// call for this accessor.
+		/// read for this accessor.
 		/// </summary>
 		public override DBType DatabaseType
 		{
